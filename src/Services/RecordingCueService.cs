@@ -1,0 +1,15 @@
+namespace Selvedor.Services;
+
+public interface IRecordingCueService
+{
+    Task PlayAsync(RecordingCue cue, CancellationToken cancellationToken = default);
+}
+
+/// <summary>
+/// Start is value 0, so default(RecordingCue) reads as Start.
+/// </summary>
+public enum RecordingCue
+{
+    Start,
+    Finish,
+}

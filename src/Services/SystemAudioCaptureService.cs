@@ -1,0 +1,25 @@
+using Selvedor.Models;
+using NAudio.Wave;
+
+namespace Selvedor.Services;
+
+internal interface ISystemAudioCaptureBackend
+{
+    IReadOnlyList<AudioOutputDevice> GetOutputDevices();
+    /// <summary>
+    /// Returns an NAudio IWaveIn per device id.
+    /// </summary>
+    IWaveIn Create(string deviceId);
+}
+
+public interface ISystemAudioCaptureService : IDisposable
+{
+    event EventHandler<Exception>? CaptureFailed;
+    IReadOnlyList<AudioOutputDevice> GetOutputDevices();
+    /// <summary>
+    /// deviceId may be null here, but Create needs a string.
+    /// </summary>
+    Task StartAsync(string? deviceId = null, CancellationToken cancellationToken = default);
+    Task<(string, TimeSpan)> StopAsync(CancellationToken cancellationToken = default);
+    LiveAudioSnapshot GetLiveAudioSnapshot(TimeSpan offset);
+}
