@@ -62,21 +62,6 @@ public sealed class TranscriptRepository
         }
     }
 
-    public async Task<TranscriptEntry> SetTranscriptTextAsync(long id, string text, CancellationToken cancellationToken = default)
-    {
-        await using var connection = await OpenAsync(cancellationToken);
-        return await ReadSingleAsync(connection, ReadTranscript, cancellationToken,
-                   $"UPDATE transcripts SET text = $text WHERE id = $id RETURNING {TranscriptColumns}", ("$text", Normalize(text)), ("$id", id))
-               ?? throw new InvalidOperationException("The transcript no longer exists.");
-    }
-
-    public async Task<TranscriptEntry?> GetTranscriptAsync(long id, CancellationToken cancellationToken = default)
-    {
-        await using var connection = await OpenAsync(cancellationToken);
-        return await ReadSingleAsync(connection, ReadTranscript, cancellationToken,
-            $"SELECT {TranscriptColumns} FROM transcripts WHERE id = $id", ("$id", id));
-    }
-
     public async Task<IReadOnlyList<TranscriptEntry>> GetRecentTranscriptsAsync(int count, CancellationToken cancellationToken = default)
     {
         await using var connection = await OpenAsync(cancellationToken);

@@ -217,8 +217,9 @@ public partial class MainWindowViewModel
         DeleteAllNotesCommand.NotifyCanExecuteChanged();
     }
 
-    /// <summary>Deleting one transcription needs a selection; deleting all does not.</summary>
+    /// <summary>Deleting one transcription or note needs a selection; deleting all does not.</summary>
     private bool CanDeleteTranscript => CanMutateHistory && SelectedTranscript is not null;
+    private bool CanDeleteNote => CanMutateHistory && SelectedNote is not null;
 
     [RelayCommand(CanExecute = nameof(CanDeleteTranscript))]
     private Task DeleteTranscriptAsync() => DeleteHistoryAsync(notes: false, all: false);
@@ -226,7 +227,7 @@ public partial class MainWindowViewModel
     [RelayCommand(CanExecute = nameof(CanMutateHistory))]
     private Task DeleteAllTranscriptsAsync() => DeleteHistoryAsync(notes: false, all: true);
 
-    [RelayCommand(CanExecute = nameof(CanMutateHistory))]
+    [RelayCommand(CanExecute = nameof(CanDeleteNote))]
     private Task DeleteNoteAsync() => DeleteHistoryAsync(notes: true, all: false);
 
     [RelayCommand(CanExecute = nameof(CanMutateHistory))]

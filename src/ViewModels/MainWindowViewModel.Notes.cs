@@ -224,6 +224,7 @@ public partial class MainWindowViewModel
     partial void OnSelectedNoteChanged(NoteSession? value)
     {
         ExportNoteCommand.NotifyCanExecuteChanged();
+        DeleteNoteCommand.NotifyCanExecuteChanged();
         if (_selectingNote || value?.Id == _activeNote?.Id) return;
         if (!HasUnsavedNoteChanges) OpenNote(value);
         else _ = SwitchNoteAsync(value);

@@ -83,7 +83,7 @@ public partial class MainWindowViewModel
         {
             if (!IsRecording) return;
             CaptureFeedback.Error = $"Recording stopped: {exception.Message}";
-            _finishing = FinishRecordingAsync();
+            _finishing = FinishRecordingAsync(CaptureFeedback.Error);
         });
     }
 
@@ -174,11 +174,13 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// Stops the capture, transcribes the recording with the model it started with and saves both.
-    /// A failed or empty transcription keeps the recording without a transcript and shows why.
+    /// A failed or empty transcription keeps the recording without a transcript and shows why;
+    /// a device failure that stopped the recording stays named first.
     /// </summary>
-    private async Task FinishRecordingAsync()
+    private async Task FinishRecordingAsync(string? captureFailure = null)
     {
         var model = _recordingModel!;
+        void Fail(string message) => CaptureFeedback.Error = captureFailure is null ? message : $"{captureFailure} {message}";
         // Set before IsRecording is cleared, so capture activity never looks finished in between.
         IsFinalTranscribing = true;
         IsRecording = false;
@@ -194,7 +196,7 @@ public partial class MainWindowViewModel
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 CaptureFeedback.Status = "";
-                CaptureFeedback.Error = $"Could not finish the recording: {ex.Message}";
+                Fail($"Could not finish the recording: {ex.Message}");
                 return;
             }
             if (_settings.RecordingSounds) _ = PlayCueAsync(RecordingCue.Finish, TimeSpan.Zero);
@@ -216,7 +218,7 @@ public partial class MainWindowViewModel
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 CaptureFeedback.Status = "";
-                CaptureFeedback.Error = $"Could not save the recording: {ex.Message}";
+                Fail($"Could not save the recording: {ex.Message}");
                 return;
             }
             // The repository keeps its own copy of the audio.
@@ -231,7 +233,7 @@ public partial class MainWindowViewModel
             if (failure is not null)
             {
                 CaptureFeedback.Status = "";
-                CaptureFeedback.Error = $"Transcription failed, so the recording was kept in the Library without a transcript: {failure}";
+                Fail($"Transcription failed, so the recording was kept in the Library without a transcript: {failure}");
                 return;
             }
             CaptureFeedback.Status = "Transcript saved.";

@@ -190,7 +190,10 @@ public sealed class NotesTests : IDisposable
         Assert.Equal("mine", File.ReadAllText(Path.Combine(folder, "Beta_ plan.md")));
         Assert.Contains("\"Beta_ plan.md\" already exists", vm.NotesFeedback.Error);
 
+        // Export and Delete of one note need a selected note.
+        Assert.False(vm.ExportNoteCommand.CanExecute(null) || vm.DeleteNoteCommand.CanExecute(null));
         vm.SelectedNote = vm.Notes.Single(note => note.Title == "Alpha");
+        Assert.True(vm.DeleteNoteCommand.CanExecute(null));
         plan = new NoteExportPlan(false, Path.Combine(folder, "single.md"));
         await vm.ExportNoteCommand.ExecuteAsync(null);
         Assert.Equal(new NoteExportRequest(false, 1, "Alpha", "Alpha.md", true, true), asked);

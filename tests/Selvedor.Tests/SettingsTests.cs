@@ -155,9 +155,9 @@ public sealed class SettingsTests : IDisposable
         var finished = viewModel.LatestTranscript;
         hotkeys.Raise(pressed: true);
         await Task.Delay(MainWindowViewModel.DoubleTapInterval + TimeSpan.FromMilliseconds(150));
-        hotkeys.Raise(pressed: true);
-        await Task.Delay(100);
         Assert.False(viewModel.IsRecording);
+        // Both presses are queued together, so they stay within DoubleTapInterval however busy the machine is.
+        hotkeys.Raise(pressed: true);
         hotkeys.Raise(pressed: true);
         await Until(() => viewModel.IsRecording);
         hotkeys.Raise(pressed: false);

@@ -57,20 +57,16 @@ public sealed class StorageTests : IDisposable
         Assert.Empty(await Search("hello", TranscriptFilter.NoTranscript));
         Assert.Equal([failed.Id], (await repository.GetRecentTranscriptsAsync(1)).Select(entry => entry.Id));
 
-        var retried = await repository.SetTranscriptTextAsync(failed.Id, "Second try");
-        Assert.Equal("Second try", (await repository.GetTranscriptAsync(failed.Id))!.Text);
-        Assert.Empty(await Search(null, TranscriptFilter.NoTranscript));
-
         await repository.DeleteTranscriptAsync(late.Id);
-        Assert.Null(await repository.GetTranscriptAsync(late.Id));
+        Assert.Equal([failed.Id], await Search(null));
         Assert.False(File.Exists(late.AudioPath));
-        Assert.True(File.Exists(retried.AudioPath));
+        Assert.True(File.Exists(failed.AudioPath));
 
         // Delete all includes entries that the last search hid, with their audio.
         Assert.Empty(await Search("nothing matches"));
         await repository.DeleteAllTranscriptsAsync();
         Assert.Empty(await Search(null));
-        Assert.False(File.Exists(retried.AudioPath));
+        Assert.False(File.Exists(failed.AudioPath));
     }
 
     [Fact]

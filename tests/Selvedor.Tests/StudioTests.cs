@@ -71,6 +71,16 @@ public sealed class StudioTests : IDisposable
             Assert.True(kept.HasAudio);
             Assert.Contains(viewModel.Transcripts, entry => entry.Id == kept.Id);
         }
+
+        // A microphone that fails stops the recording, and the message left names it.
+        Environment.SetEnvironmentVariable("SELVEDOR_STUB_MICROPHONE_WAV", Path.Combine(_folder, "missing.wav"));
+        var failing = Create(new FakeTranscription(_ => results[0]));
+        await failing.InitializeAsync();
+        failing.SelectedModel = SherpaModel();
+        await failing.StartRecordingCommand.ExecuteAsync(null);
+        await Until(() => !failing.IsCaptureActivity, failing);
+        Assert.StartsWith("Recording stopped: ", failing.CaptureFeedback.Error);
+        Assert.Contains("missing.wav", failing.CaptureFeedback.Error);
     }
 
     [AvaloniaFact]
