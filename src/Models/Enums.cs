@@ -1,5 +1,3 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-
 namespace Selvedor.Models;
 
 public enum SpeechRuntime
