@@ -4,7 +4,7 @@ using Selvedor.ViewModels;
 
 namespace Selvedor;
 
-/// <summary>Finds the view for a view model by name: Selvedor.ViewModels.XViewModel shows as Selvedor.Views.X.</summary>
+/// <summary>Finds the view for a view model by name: Selvedor.ViewModels.XViewModel shows as Selvedor.Views.XView.</summary>
 public sealed class ViewLocator : IDataTemplate
 {
     public Control? Build(object? data)

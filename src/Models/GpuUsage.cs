@@ -15,7 +15,7 @@ public sealed record GpuUsage(double? Percent, string Status)
         // Only counters named pid_<processId>_ (in any case) count, and NaN or infinite readings
         // are dropped.
         var values = engines
-            .Where(engine => engine.Name.StartsWith($"pid_{processId}_", System.StringComparison.OrdinalIgnoreCase))
+            .Where(engine => engine.Name.StartsWith($"pid_{processId}_", StringComparison.OrdinalIgnoreCase))
             .Select(engine => engine.Utilization)
             .Where(double.IsFinite)
             .ToArray();

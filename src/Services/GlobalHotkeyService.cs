@@ -1,7 +1,4 @@
-using Avalonia;
 using Selvedor.Models;
-using Avalonia.Controls;
-using Avalonia.Platform;
 using System.Runtime.InteropServices;
 
 namespace Selvedor.Services;

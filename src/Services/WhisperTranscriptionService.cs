@@ -177,14 +177,14 @@ public sealed class WhisperTranscriptionService(LlamaCppRuntime? llamaRuntime = 
         if (!File.Exists(encoder) || !File.Exists(decoder) || !File.Exists(tokens))
             throw new FileNotFoundException("The selected Sherpa-ONNX model is incomplete.");
 
-        var model_ = new SherpaOnnx.OfflineModelConfig();
-        model_.Whisper = new SherpaOnnx.OfflineWhisperModelConfig { Encoder = encoder, Decoder = decoder, Task = "transcribe", EnableTokenTimestamps = 1 };
-        model_.Tokens = tokens;
+        var modelConfig = new SherpaOnnx.OfflineModelConfig();
+        modelConfig.Whisper = new SherpaOnnx.OfflineWhisperModelConfig { Encoder = encoder, Decoder = decoder, Task = "transcribe", EnableTokenTimestamps = 1 };
+        modelConfig.Tokens = tokens;
         // Half the logical cores, kept within 1..8: 12 cores give 6, 1 core gives 1, 32 cores give
         // 8.
-        model_.NumThreads = Math.Clamp(Environment.ProcessorCount / 2, 1, 8);
-        model_.Provider = "cpu";
-        var config = new SherpaOnnx.OfflineRecognizerConfig { ModelConfig = model_, DecodingMethod = "greedy_search", MaxActivePaths = 4 };
+        modelConfig.NumThreads = Math.Clamp(Environment.ProcessorCount / 2, 1, 8);
+        modelConfig.Provider = "cpu";
+        var config = new SherpaOnnx.OfflineRecognizerConfig { ModelConfig = modelConfig, DecodingMethod = "greedy_search", MaxActivePaths = 4 };
         return new SherpaOnnx.OfflineRecognizer(config);
     }
 
@@ -229,9 +229,9 @@ public sealed class WhisperTranscriptionService(LlamaCppRuntime? llamaRuntime = 
             // Start defaults to 0 and is clamped to the clip. End is start plus a positive
             // duration (1.2 + 0.3 gives 1.5), else the next timestamp, else the clip end. It never
             // falls before start.
-            var start = i < timestamps.Length && float.IsFinite(timestamps[i]) ? Math.Clamp((double)timestamps[i], 0, duration) : 0;
+            var start = i < timestamps.Length && float.IsFinite(timestamps[i]) ? Math.Clamp(timestamps[i], 0, duration) : 0;
             var end = i < durations.Length && float.IsFinite(durations[i]) && durations[i] > 0 ? Math.Clamp(start + durations[i], start, duration) :
-                i + 1 < timestamps.Length && float.IsFinite(timestamps[i + 1]) ? Math.Clamp((double)timestamps[i + 1], start, duration) : duration;
+                i + 1 < timestamps.Length && float.IsFinite(timestamps[i + 1]) ? Math.Clamp(timestamps[i + 1], start, duration) : duration;
             segments.Add(new TranscriptSegment(start, end, text));
         }
         // When no token survives, the whole text becomes one segment spanning the clip.
