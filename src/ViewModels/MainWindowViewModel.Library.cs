@@ -109,11 +109,11 @@ public partial class MainWindowViewModel
         try
         {
             await WriteClipboardAsync(entry.Text);
-            if (IsCurrentSettingsNotice(feedback, entry)) feedback.Status = "Copied to the clipboard.";
+            if (IsCurrentCopyFeedback(feedback, entry)) feedback.Status = "Copied to the clipboard.";
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            if (IsCurrentSettingsNotice(feedback, entry)) feedback.Error = $"Could not copy: {ex.Message}";
+            if (IsCurrentCopyFeedback(feedback, entry)) feedback.Error = $"Could not copy: {ex.Message}";
         }
     }
 

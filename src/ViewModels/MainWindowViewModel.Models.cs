@@ -138,7 +138,7 @@ public partial class MainWindowViewModel
         foreach (var model in models) InstalledModels.Add(model);
         InstalledModelProblems = string.Join(Environment.NewLine, problems);
         OnPropertyChanged(nameof(HasInstalledModels));
-        if (SelectedModel is { } selected && InstalledModels.FirstOrDefault(model => SameResidentModel(model, selected)) is { } current)
+        if (SelectedModel is { } selected && InstalledModels.FirstOrDefault(model => IsSameModel(model, selected)) is { } current)
             SelectedModel = current;
         foreach (var result in ModelSearchResults) MarkInstalled(result);
     }
@@ -161,7 +161,7 @@ public partial class MainWindowViewModel
             ModelsFeedback.Error = ModelChangesLocked;
             return;
         }
-        var installed = InstalledModels.FirstOrDefault(candidate => SameResidentModel(candidate, model));
+        var installed = InstalledModels.FirstOrDefault(candidate => IsSameModel(candidate, model));
         if (installed is null)
         {
             ModelsFeedback.Error = $"{model.FileName} is not a complete local installation.";
@@ -232,13 +232,13 @@ public partial class MainWindowViewModel
     {
         if (model is null) return;
         ModelsFeedback.Error = "";
-        var installed = InstalledModels.FirstOrDefault(candidate => SameResidentModel(candidate, model));
+        var installed = InstalledModels.FirstOrDefault(candidate => IsSameModel(candidate, model));
         if (installed is null)
         {
             ModelsFeedback.Error = $"{model.FileName} is not installed.";
             return;
         }
-        bool InUse() => SelectedModel is { } selected && SameResidentModel(selected, installed);
+        bool InUse() => SelectedModel is { } selected && IsSameModel(selected, installed);
         if (InUse() && !CanChangeModel)
         {
             ModelsFeedback.Error = "This model is in use. " + ModelChangesLocked;

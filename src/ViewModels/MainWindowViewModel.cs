@@ -1,14 +1,6 @@
-using Avalonia;
-using Avalonia.Input.Platform;
-using Avalonia.Media;
-using Avalonia.Styling;
-using Avalonia.Threading;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Selvedor.Models;
 using Selvedor.Services;
 using Whisper.net;
-using System.Net.Http;
 using System.Text.Json;
 
 namespace Selvedor.ViewModels;
@@ -79,7 +71,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// Runtime and FileName must match exactly, while LocalPath ignores case, so "C:\M\a.bin" and
     /// "c:\m\A.BIN" count as the same model.
     /// </summary>
-    private static bool SameResidentModel(ModelOption other, ModelOption model)
+    private static bool IsSameModel(ModelOption other, ModelOption model)
     {
         return other.Runtime == model.Runtime
             && other.FileName == model.FileName
@@ -188,7 +180,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// Studio copy feedback follows the latest transcript and applies only when no capture is
     /// active; other feedback follows the selected transcript.
     /// </summary>
-    private bool IsCurrentSettingsNotice(OperationFeedback feedback, TranscriptEntry entry)
+    private bool IsCurrentCopyFeedback(OperationFeedback feedback, TranscriptEntry entry)
         => ReferenceEquals(feedback, StudioCopyFeedback)
             ? LatestTranscript?.Id == entry.Id && !IsCaptureActivity
             : SelectedTranscript?.Id == entry.Id;

@@ -112,8 +112,8 @@ public sealed class TranscribingIndicator : Control
 		context.DrawGeometry(null, new Pen(foreground, stroke, lineCap: PenLineCap.Round), CreateArc(center, radius, start, sweep));
 
 		// Example: radius 8.5 gives 1.105, so the 1.2 floor applies and spacing is 3.48.
-		var utteranceRadius = Math.Max(1.2, radius * 0.13);
-		var spacing = utteranceRadius * 2.9;
+		var dotRadius = Math.Max(1.2, radius * 0.13);
+		var spacing = dotRadius * 2.9;
 		for (var index = 0; index < 3; index++)
 		{
 			// When idle, the dots hold a fixed scale and opacity. The arc uses the reset clock, so
@@ -123,7 +123,7 @@ public sealed class TranscribingIndicator : Control
 			// index − 1 gives −1, 0 and 1, which centres the middle dot.
 			var dotCenter = new Point(center.X + (index - 1) * spacing, center.Y);
 			using (context.PushOpacity(opacity))
-				context.DrawEllipse(foreground, null, dotCenter, utteranceRadius * scale, utteranceRadius * scale);
+				context.DrawEllipse(foreground, null, dotCenter, dotRadius * scale, dotRadius * scale);
 		}
 	}
 
