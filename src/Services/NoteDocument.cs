@@ -146,7 +146,7 @@ public static partial class NoteDocument
                 && aligned.At(index) is { } anchored
                 && TruncateToSeconds(anchored) == entered
                     ? anchored
-                    : (TimeSpan?)parsed.Timestamps.At(index);
+                    : parsed.Timestamps.At(index);
         });
         return new NoteContent(parsed.Text, new NoteTimestamps(corrected));
     }
@@ -297,8 +297,8 @@ public static partial class NoteDocument
         {
             if (anchor.End <= position) continue;
             if (anchor.Start >= position) return anchor.StartSeconds;
-            var local = (position - anchor.Start) / (double)(anchor.End - anchor.Start);
-            return anchor.StartSeconds + local * (anchor.EndSeconds - anchor.StartSeconds);
+            var fraction = (position - anchor.Start) / (double)(anchor.End - anchor.Start);
+            return anchor.StartSeconds + fraction * (anchor.EndSeconds - anchor.StartSeconds);
         }
         return anchors.Count > 0 ? anchors[^1].EndSeconds : 0;
     }

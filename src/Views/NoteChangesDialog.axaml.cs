@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Input;
 using Selvedor.Models;
 
 namespace Selvedor.Views;
